@@ -67,7 +67,7 @@ namespace Example
             Menu menu = Make("Menu", null, Vector3.zero, false, typeof(Menu)).GetComponent<Menu>();
             menu.m_root = Make("MenuRoot", menu.transform, Vector3.zero, false).transform;
             GameObject column = Make("MenuButtons", menu.m_root, Vector3.zero, false);
-            MenuButton("Continue", column.transform);
+            MenuButton("Continue", column.transform).onClick.AddListener(menu.Hide);
             menu.m_settingsButton = MenuButton("Settings", column.transform);
             MenuButton("Logout", column.transform);
             menu.m_root.gameObject.SetActive(false);
