@@ -234,10 +234,6 @@ namespace UnityEngine
         private Transform ownTransform;
         private bool active = true;
 
-        public GameObject() : this("New Game Object")
-        {
-        }
-
         public GameObject(string name, params Type[] components)
         {
             this.name = name;

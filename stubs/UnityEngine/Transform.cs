@@ -25,11 +25,6 @@ namespace UnityEngine
             set { SetParent(value, true); }
         }
 
-        public void SetParent(Transform newParent)
-        {
-            SetParent(newParent, true);
-        }
-
         public void SetParent(Transform newParent, bool worldPositionStays)
         {
             Vector3 world = position;
@@ -52,16 +47,6 @@ namespace UnityEngine
         {
             get { return parentTransform != null ? parentTransform.position + localPosition : localPosition; }
             set { localPosition = parentTransform != null ? value - parentTransform.position : value; }
-        }
-
-        public int childCount
-        {
-            get { return children.Count; }
-        }
-
-        public Transform GetChild(int index)
-        {
-            return children[index];
         }
 
         public IEnumerator GetEnumerator()
