@@ -8,13 +8,6 @@ namespace XRays.Tests
     // name scan leaves out.
     public class CollectTests
     {
-        private static Category BuiltIn(string key)
-        {
-            Assert.True(Categories.TryGet(key, out Category category));
-            Categories.Invalidate(key);
-            return category;
-        }
-
         private static List<string> Names(Category category)
         {
             Categories.Invalidate(category.Key);
@@ -36,11 +29,11 @@ namespace XRays.Tests
                     "spawn - bush 7 0 5",
                     "spawn Pickable berry 7 0 5 bush");
 
-                List<string> trees = Names(BuiltIn("trees"));
+                List<string> trees = Names(Session.BuiltIn("trees"));
                 Assert.Contains("oak", trees);
                 Assert.Contains("log", trees);
 
-                List<string> pickable = Names(BuiltIn("pickable"));
+                List<string> pickable = Names(Session.BuiltIn("pickable"));
                 Assert.Equal(new[] { "berry" }, pickable);
             }
         }
@@ -57,7 +50,7 @@ namespace XRays.Tests
                     "spawn - Settings 8 0 10",
                     "spawn - boulder1 10 0 10");
 
-                List<string> ores = Names(BuiltIn("ores"));
+                List<string> ores = Names(Session.BuiltIn("ores"));
                 Assert.Contains("rock4_copper", ores);
                 Assert.Contains("giant_ribs", ores);
                 Assert.Contains("MineRock_Tin", ores);
@@ -66,7 +59,7 @@ namespace XRays.Tests
                 Assert.DoesNotContain("boulder1", ores);
 
                 // An excluded name is dropped from rocks even though it carries MineRock5.
-                List<string> rocks = Names(BuiltIn("rocks"));
+                List<string> rocks = Names(Session.BuiltIn("rocks"));
                 Assert.Contains("Rock_3", rocks);
                 Assert.Contains("boulder1", rocks);
                 Assert.DoesNotContain("rock4_copper", rocks);
@@ -80,7 +73,7 @@ namespace XRays.Tests
         {
             using (Session s = new Session())
             {
-                List<string> clutter = Names(BuiltIn("clutter"));
+                List<string> clutter = Names(Session.BuiltIn("clutter"));
                 Assert.Contains("grassroot", clutter);
                 Assert.Contains("grass_patch", clutter);
             }
@@ -115,7 +108,7 @@ namespace XRays.Tests
             {
                 s.Run("spawn Character wolf 0 0 10", "spawn Player other_player 3 0 10");
 
-                List<string> creatures = Names(BuiltIn(Categories.CreaturesKey));
+                List<string> creatures = Names(Session.BuiltIn(Categories.CreaturesKey));
 
                 Assert.Contains("wolf", creatures);
                 Assert.Contains("other_player", creatures);

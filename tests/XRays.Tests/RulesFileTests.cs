@@ -11,12 +11,6 @@ namespace XRays.Tests
     {
         private const string Mine = "rocks:\n  nameStartsWith: [zzz]\n";
 
-        private static Category Rocks()
-        {
-            Assert.True(Categories.TryGet("rocks", out Category rocks));
-            return rocks;
-        }
-
         private static int Count(string text, string part)
         {
             return Regex.Matches(text, Regex.Escape(part)).Count;
@@ -34,8 +28,8 @@ namespace XRays.Tests
                 s.Host.Load();
 
                 Assert.Equal(replaced, s.Output.Contains("is written for another version of the mod: replaced by the shipped one."));
-                Assert.Equal(!replaced, Rocks().MatchesName("zzz1"));
-                Assert.Equal(replaced, Rocks().MatchesName("boulder1"));
+                Assert.Equal(!replaced, Session.BuiltIn("rocks").MatchesName("zzz1"));
+                Assert.Equal(replaced, Session.BuiltIn("rocks").MatchesName("boulder1"));
                 string now = File.ReadAllText(s.RulesFile);
                 Assert.Equal(replaced, now.Contains("giant_"));
                 Assert.Contains(replaced ? "version: 0.1.0" : "version: \"0.1.0\"  # edited", now);
@@ -53,7 +47,7 @@ namespace XRays.Tests
                 s.Host.Load();
 
                 Assert.Equal("version: 0.1.0" + Environment.NewLine + Mine, File.ReadAllText(s.RulesFile));
-                Assert.True(Rocks().MatchesName("zzz1"));
+                Assert.True(Session.BuiltIn("rocks").MatchesName("zzz1"));
             }
         }
 
@@ -67,8 +61,8 @@ namespace XRays.Tests
                 s.Run("wait 1");
 
                 Assert.Equal(1, Count(s.Output, "could not be read, the rules stay as they are"));
-                Assert.True(Rocks().MatchesName("boulder1"));
-                Assert.False(Rocks().MatchesName("zzz1"));
+                Assert.True(Session.BuiltIn("rocks").MatchesName("boulder1"));
+                Assert.False(Session.BuiltIn("rocks").MatchesName("zzz1"));
 
                 s.Run("wait 2");
                 Assert.Equal(1, Count(s.Output, "could not be read"));
@@ -87,9 +81,8 @@ namespace XRays.Tests
                 Assert.Contains("solrorio.XRays.names.yaml holds no category named \"bogus\".", s.Output);
                 Assert.DoesNotContain("no category named \"rocks\"", s.Output);
                 // Keys compare with case: the trees take no rules from "Trees".
-                Assert.True(Categories.TryGet("trees", out Category trees));
-                Assert.False(trees.MatchesName("stub1"));
-                Assert.True(Rocks().MatchesName("zzz1"));
+                Assert.False(Session.BuiltIn("trees").MatchesName("stub1"));
+                Assert.True(Session.BuiltIn("rocks").MatchesName("zzz1"));
             }
         }
 
@@ -102,7 +95,7 @@ namespace XRays.Tests
 
                 // Found nowhere: every category is left without name rules.
                 Assert.Contains("XRays: missing.yaml is missing everywhere", s.Output);
-                Assert.False(Rocks().MatchesName("boulder1"));
+                Assert.False(Session.BuiltIn("rocks").MatchesName("boulder1"));
                 Assert.False(File.Exists(Path.Combine(s.ConfigDir, "missing.yaml")));
 
                 // A name found in the plug-ins folder is copied into the config folder and read.
@@ -113,12 +106,12 @@ namespace XRays.Tests
                 s.Plugin.NameRulesFileName.Value = "  mine.yaml ";
                 s.Run("wait 1");
                 Assert.True(File.Exists(Path.Combine(s.ConfigDir, "mine.yaml")));
-                Assert.True(Rocks().MatchesName("zzz1"));
+                Assert.True(Session.BuiltIn("rocks").MatchesName("zzz1"));
 
                 // An empty name falls back to the default file.
                 s.Run("set Files/Name rules file=", "wait 1");
-                Assert.True(Rocks().MatchesName("boulder1"));
-                Assert.False(Rocks().MatchesName("zzz1"));
+                Assert.True(Session.BuiltIn("rocks").MatchesName("boulder1"));
+                Assert.False(Session.BuiltIn("rocks").MatchesName("zzz1"));
             }
         }
 
@@ -134,8 +127,8 @@ namespace XRays.Tests
                 File.WriteAllText(s.RulesFile, "version: 0.1.0\n" + Mine);
                 File.SetLastWriteTimeUtc(s.RulesFile, DateTime.UtcNow.AddMinutes(1));
                 s.Run("wait 1");
-                Assert.True(Rocks().MatchesName("zzz1"));
-                Assert.False(Rocks().MatchesName("boulder1"));
+                Assert.True(Session.BuiltIn("rocks").MatchesName("zzz1"));
+                Assert.False(Session.BuiltIn("rocks").MatchesName("boulder1"));
 
                 s.Run("wait 2");
                 Assert.Equal(reads + 1, Count(s.Output, "Name rules read from"));

@@ -56,6 +56,14 @@ namespace XRays.Tests
             return output.ToString().Substring(start);
         }
 
+        // A built-in category by key, with its kept name scan dropped so the next collection is fresh.
+        public static Category BuiltIn(string key)
+        {
+            Assert.True(Categories.TryGet(key, out Category category));
+            Categories.Invalidate(key);
+            return category;
+        }
+
         public static bool Hidden(string name)
         {
             Renderer renderer = GameHost.Find(name).GetComponent<Renderer>();

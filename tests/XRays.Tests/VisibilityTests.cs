@@ -8,12 +8,6 @@ namespace XRays.Tests
     // renderer states, the creature plates and the render fog.
     public class VisibilityTests
     {
-        private static Category BuiltIn(string key)
-        {
-            Assert.True(Categories.TryGet(key, out Category category));
-            return category;
-        }
-
         private static PickResult Pick(Session s, string aim)
         {
             s.Run("aim " + aim);
@@ -27,7 +21,7 @@ namespace XRays.Tests
             {
                 VisibilityManager visibility = s.Plugin.Visibility;
                 visibility.SetTerrain(true);
-                visibility.SetCategory(BuiltIn("rocks"), true);
+                visibility.SetCategory(Session.BuiltIn("rocks"), true);
                 s.Run("set Show/hide hotkeys/Reveal=F6", "press F6");
                 Assert.False(visibility.AnyOptionChecked);
                 Assert.False(Session.Hidden("Terrain"));
@@ -155,7 +149,7 @@ namespace XRays.Tests
 
                 plates.alpha = 0.8f;
                 plates.blocksRaycasts = false;
-                visibility.SetCategory(BuiltIn(Categories.CreaturesKey), true);
+                visibility.SetCategory(Session.BuiltIn(Categories.CreaturesKey), true);
                 Assert.Equal(0f, plates.alpha);
                 // Either of the two keeps them hidden.
                 visibility.SetHud(true);
@@ -163,7 +157,7 @@ namespace XRays.Tests
                 visibility.SetHud(false);
                 s.Run("wait 0.5");
                 Assert.Equal(0f, plates.alpha);
-                visibility.SetCategory(BuiltIn(Categories.CreaturesKey), false);
+                visibility.SetCategory(Session.BuiltIn(Categories.CreaturesKey), false);
                 Assert.Equal(0.8f, plates.alpha);
                 Assert.False(plates.blocksRaycasts);
             }
