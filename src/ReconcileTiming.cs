@@ -18,8 +18,8 @@ namespace XRays
 
         private const float LogInterval = 1.0f;
 
-        // The fixed phases, in the order they are written.
-        private static readonly string[] PhaseNames = { "terrain", "water", "clouds", "mist", "player", "roots", "of which collect", "of which names", "apply" };
+        // The fixed phases, in the order they are written; other names follow as they come.
+        private static readonly List<string> PhaseNames = new List<string> { "terrain", "water", "clouds", "mist", "player", "roots", "of which collect", "of which names", "apply" };
 
         private static readonly Dictionary<string, Stat> Phases = new Dictionary<string, Stat>(StringComparer.Ordinal);
         private static readonly Stat Total = new Stat();
@@ -41,6 +41,9 @@ namespace XRays
         {
             if (!Enabled) return;
 
+            // The pass before is closed: Total takes one sample a pass, its time to its last mark.
+            if (lastMark > 0d) Total.Add(lastMark);
+
             Watch.Restart();
             lastMark = 0d;
             passes++;
@@ -58,8 +61,8 @@ namespace XRays
 
             lastMark = now;
 
-            // Only Mark feeds Total. Time added with AddSince counts in its own phase alone.
-            Total.Add(duration);
+            // Only marked time goes into Total, at the pass's close. Time added with AddSince
+            // counts in its own phase alone.
             Of(name).Add(duration);
         }
 
@@ -100,12 +103,15 @@ namespace XRays
             // length, for example 1.02 s.
             if (windowTimer < LogInterval) return;
 
+            // The window's last pass is closed here, the ones before it by the next Begin.
+            if (lastMark > 0d) Total.Add(lastMark);
+
             if (passes > 0) Write(windowTimer);
 
             Reset();
         }
 
-        // A name outside the fixed phases gets figures of its own.
+        // A name outside the fixed phases gets figures of its own, written after them.
         private static Stat Of(string name)
         {
             Stat stat;
@@ -114,6 +120,7 @@ namespace XRays
             {
                 stat = new Stat();
                 Phases[name] = stat;
+                PhaseNames.Add(name);
             }
 
             return stat;

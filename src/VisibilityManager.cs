@@ -271,7 +271,7 @@ namespace XRays
             }
         }
 
-        /// <summary>First call remembers the current options and sets them all off (or all on when none were set); the second call brings the remembered options back, keeping any turned on in between.</summary>
+        /// <summary>First call remembers the current options and sets them all off (or all on when none were set); the second call brings the remembered options back, keeping any turned on in between (none after an all-on reveal).</summary>
         public void ToggleChecked()
         {
             bool[] current = CaptureOptions();
@@ -286,12 +286,14 @@ namespace XRays
             }
             // Each option ends up on if it was on before the reveal or was turned on during it.
             // For example, from {terrain on, water off} and current {terrain off, water on}, the
-            // result is both on. The loop assumes revealedFrom and current have the same length,
-            // so Categories.BuiltIn must not change size while revealing.
+            // result is both on. A reveal from nothing on switched everything on itself, so then
+            // the options go back to all off. The loop assumes revealedFrom and current have the
+            // same length, so Categories.BuiltIn must not change size while revealing.
             bool[] restored = (bool[])revealedFrom.Clone();
+            bool keepTurnedOn = Array.IndexOf(restored, true) >= 0;
             for (int i = 0; i < restored.Length; i++)
             {
-                restored[i] = restored[i] || current[i];
+                restored[i] = restored[i] || (keepTurnedOn && current[i]);
             }
             revealedFrom = null;
             ApplyOptions(restored);

@@ -24,6 +24,8 @@ namespace XRays
     {
         private static void Postfix(Menu __instance)
         {
+            // Any open of the menu ends the grace that OnClicked begins.
+            XRays.Instance?.EndMenuCloseGrace();
             PauseMenuEntry.Add(__instance);
         }
     }
@@ -61,9 +63,6 @@ namespace XRays
                 XRays plugin = XRays.Instance;
 
                 if (plugin == null) return;
-
-                // Any open of the menu ends the grace that OnClicked begins.
-                plugin.EndMenuCloseGrace();
 
                 if (!plugin.Enable.Value)
                 {
@@ -126,6 +125,13 @@ namespace XRays
             Navigation settingsNav = settings.navigation;
             settingsNav.selectOnDown = entry;
             settings.navigation = settingsNav;
+
+            if (belowSettings != null)
+            {
+                Navigation belowNav = belowSettings.navigation;
+                belowNav.selectOnUp = entry;
+                belowSettings.navigation = belowNav;
+            }
         }
 
         // Closes the menu and opens the settings panel.
@@ -199,6 +205,14 @@ namespace XRays
                 Navigation settingsNav = settings.navigation;
                 settingsNav.selectOnDown = belowSettings;
                 settings.navigation = settingsNav;
+            }
+
+            // Likewise the up link of the row below, back to Settings.
+            if (belowSettings != null && belowSettings.navigation.selectOnUp == entry)
+            {
+                Navigation belowNav = belowSettings.navigation;
+                belowNav.selectOnUp = settings;
+                belowSettings.navigation = belowNav;
             }
 
             // Destroy takes effect only later in the frame, so the entry's own links are cleared

@@ -106,6 +106,8 @@ namespace XRays.Tests
                 {
                     AssertOption(option, true);
                 }
+                session.Run("press F6");
+                Assert.All(session.Plugin.Visibility.CaptureOptions(), Assert.False);
             }
         }
 
@@ -339,6 +341,21 @@ namespace XRays.Tests
                 Assert.DoesNotContain("Reconcile timing over", session.Run("press F6", "wait 2.5", "press F6"));
                 string output = session.Run("set Logging/Log reconcile timing=true", "press F6", "wait 2.5");
                 Assert.Matches(@"Reconcile timing over \d\.\d s \(\d+ pass(es)?\), all in ms: total .* \| terrain ", output);
+
+                // The total is a pass's time, the sum of its phases.
+                ReconcileTiming.Tick(1f);
+                int start = session.Output.Length;
+                ReconcileTiming.Begin();
+                System.Threading.Thread.Sleep(20);
+                ReconcileTiming.Mark("terrain");
+                System.Threading.Thread.Sleep(20);
+                ReconcileTiming.Mark("apply");
+                ReconcileTiming.Tick(1f);
+                Match line = Regex.Match(session.Output.Substring(start), @"total ([\d.]+) .* \| terrain ([\d.]+) .* \| apply ([\d.]+) ");
+                Assert.True(line.Success);
+                double[] ms = Array.ConvertAll(new[] { line.Groups[1].Value, line.Groups[2].Value, line.Groups[3].Value },
+                    value => double.Parse(value, System.Globalization.CultureInfo.InvariantCulture));
+                Assert.InRange(ms[0], ms[1] + ms[2] - 0.2, ms[1] + ms[2] + 0.2);
             }
         }
 
