@@ -81,9 +81,9 @@ namespace XRays
                 string text = File.Exists(path) ? File.ReadAllText(path) : null;
 
                 // A missing file, or one not stamped with this version, is replaced by the shipped one.
-                if (text == null || VersionOf(text) != "0.1.0")
+                if (text == null || VersionOf(text) != XRays.PluginVersion)
                 {
-                    // This "0.1.0" must equal the one Refresh stamps. Otherwise every load would
+                    // This version must equal the one Refresh stamps. Otherwise every load would
                     // overwrite the file with the shipped one.
                     text = Refresh(path, text, ref stamp);
                 }
@@ -172,7 +172,7 @@ namespace XRays
             }
 
             // A file with another version loses its edits: the shipped text replaces it whole.
-            string stamped = Stamp(File.ReadAllText(shipped), "0.1.0");
+            string stamped = Stamp(File.ReadAllText(shipped), XRays.PluginVersion);
 
             File.WriteAllText(path, stamped);
             // The time of this write is noted so Tick does not take the mod's own write for an

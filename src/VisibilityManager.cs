@@ -88,7 +88,7 @@ namespace XRays
                 {
                     // Keys with the "name:" prefix count. OffListCount adds these to the
                     // individually hidden objects.
-                    if (key.StartsWith("name:")) { n++; }
+                    if (key.StartsWith(Category.NameKeyPrefix)) { n++; }
                 }
                 return n;
             }
@@ -498,7 +498,7 @@ namespace XRays
         private void ApplyEnemyHud()
         {
             // The creature plates are hidden by either the HUD option or the "creatures" category.
-            bool wanted = HudHidden || IsCategoryHidden("creatures");
+            bool wanted = HudHidden || IsCategoryHidden(Categories.CreaturesKey);
             CanvasGroup canvas = enemyHudGroup;
             // Not wanted and nothing held: there is nothing to restore.
             if (!wanted && canvas == null) { return; }

@@ -145,11 +145,11 @@ namespace XRays
                     new AcceptableValueRange<float>(360f, 1200f)));
             ShowTooltips = Config.Bind("Display", "Show tooltips", true,
                 "Show the little box describing a row of the panel while the pointer rests on it: it appears after a short delay and follows the pointer. Turning this off takes every box away.");
-            UpdateInterval = Config.Bind("Refresh", "Update interval", 2f,
+            UpdateInterval = Config.Bind("Refresh", "Update interval", VisibilityManager.DefaultUpdateInterval,
                 new ConfigDescription(
                     "Seconds between two passes recomputing everything that must stay hidden (the periodic sweep of the scene). A longer wait costs less CPU, and objects appearing later (a spawn, a new construction) are picked up later. The renderers below a hidden root are collected again once every ten passes.",
                     new AcceptableValueRange<float>(0.1f, 60f)));
-            NameScanInterval = Config.Bind("Refresh", "Name scan interval", 4f,
+            NameScanInterval = Config.Bind("Refresh", "Name scan interval", Categories.DefaultNameScanInterval,
                 new ConfigDescription(
                     "Seconds the result of an object-name scan is kept before the scene is swept again for the name rules. A longer wait costs less CPU, and the objects a name rule catches later are picked up at the next scan.",
                     new AcceptableValueRange<float>(0.1f, 60f)));
@@ -159,7 +159,7 @@ namespace XRays
                 "Write the time spent in each phase of the periodic hiding pass to the BepInEx log: one line per second while options are hidden, with the average, the smallest and the biggest value of the passes covered. Nothing is written while this is off.");
             SavedSetup = Config.Bind("Setup", "Saved setup", "",
                 "The options written with the \"Save setup\" button of the panel, written as their names (terrain, water, clouds, mist, player, hud and the category keys, comma separated), brought back with the \"Restore setup\" button and never applied at startup: edited by hand only to force a setup.");
-            NameRulesFileName = Config.Bind("Files", "Name rules file", "solrorio.XRays.names.yaml",
+            NameRulesFileName = Config.Bind("Files", "Name rules file", NameRulesFile.DefaultFileName,
                 "Name of the YAML file holding the name rules of the categories. The mod looks for it in BepInEx\\plugins, beside its own assembly and in BepInEx\\scripts, and copies it into BepInEx\\config when it is missing there or written for another version of the mod: the copy of BepInEx\\config is the file read, and read again every time it changes while the game runs.");
             Enable = Config.Bind(FormerGeneralSection, "Enable", true,
                 "Unchecked, the mod stops completely: everything hidden is shown again, the panel closes, and the hotkeys and the periodic work do nothing until it is checked again. Checked back, the panel options come back as they were (the objects picked one by one and the categories taken by name are forgotten); started switched off, the mod simply starts with everything shown.");
@@ -606,8 +606,7 @@ namespace XRays
                 }
             }
 
-            // The 6 here is the number of world options, the same split used by OptionNameAt.
-            var options = new bool[6 + Categories.BuiltIn.Length];
+            var options = new bool[VisibilityManager.WorldOptionCount + Categories.BuiltIn.Length];
             for (int i = 0; i < options.Length; i++)
             {
                 string name = OptionNameAt(i);
@@ -622,12 +621,12 @@ namespace XRays
         /// </summary>
         private string OptionNameAt(int index)
         {
-            if (index < 6)
+            if (index < VisibilityManager.WorldOptionCount)
             {
                 return index < WorldOptionNames.Length ? WorldOptionNames[index] : null;
             }
 
-            int categoryIndex = index - 6;
+            int categoryIndex = index - VisibilityManager.WorldOptionCount;
             return categoryIndex < Categories.BuiltIn.Length ? Categories.BuiltIn[categoryIndex].Key : null;
         }
 
