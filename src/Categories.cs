@@ -384,7 +384,7 @@ namespace XRays
                 // Searches the scene when the static instance is not set.
                 foreach (UnityEngine.Object found in UnityEngine.Object.FindObjectsByType(typeof(ClutterSystem), FindObjectsSortMode.None))
                 {
-                    instance = (found as Component) as ClutterSystem;
+                    instance = found as ClutterSystem;
 
                     if (instance != null)
                     {

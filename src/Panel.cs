@@ -485,7 +485,7 @@ namespace XRays
             revealButton.onClick.AddListener(OnToggleReveal);
             // A delegate, not a string, so the text is worked out when the box shows and follows
             // the button's current state.
-            tip.Attach(revealButton.gameObject, () => RevealTip());
+            tip.Attach(revealButton.gameObject, RevealTip);
 
             // Checks every option at once.
             Button hideAllButton = MakeButton("Hide all", 115f, rowY[actionsRow], 90f,
@@ -621,7 +621,7 @@ namespace XRays
                 LayerOption option = options[i];
                 // The checkbox starts at x, and the label starts 6 past its 26 wide box. The next
                 // option starts 14 past this one's Width.
-                option.Toggle.transform.GetComponent<RectTransform>().anchoredPosition =
+                option.Toggle.GetComponent<RectTransform>().anchoredPosition =
                     new Vector2(x, y);
                 option.Label.rectTransform.anchoredPosition =
                     new Vector2(x + ToggleSize + LayerLabelGap, y);
@@ -815,10 +815,8 @@ namespace XRays
                                         params (ConfigEntry<KeyboardShortcut> Hotkey, string Label)[] hotkeys)
         {
             List<string> usable = new List<string>();
-            foreach (var property in hotkeys)
+            foreach ((ConfigEntry<KeyboardShortcut> hotkey, string label) in hotkeys)
             {
-                ConfigEntry<KeyboardShortcut> hotkey = property.Hotkey;
-                string label = property.Label;
                 // Shortcuts equal to KeyboardShortcut.Empty are left out of the line.
                 if (!hotkey.Value.Equals(KeyboardShortcut.Empty))
                     usable.Add(hotkey.Value + " : " + label);

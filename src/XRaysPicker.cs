@@ -63,7 +63,7 @@ namespace XRays
 
             // Unity returns RaycastAll hits in no fixed order, and the loop below takes the first
             // match, so the hits are sorted nearest first.
-            System.Array.Sort(hits, (a, b) => a.distance.CompareTo(b.distance));
+            Array.Sort(hits, (a, b) => a.distance.CompareTo(b.distance));
 
             Player self = Player.m_localPlayer;
             PickResult hiddenHit = null;
@@ -262,7 +262,7 @@ namespace XRays
             if (current.GetComponent<Water>() != null) return true;
 
             // The name comparison ignores case, so "watersurface" matches as well.
-            return string.Equals(current.name, "WaterSurface", System.StringComparison.OrdinalIgnoreCase);
+            return string.Equals(current.name, "WaterSurface", StringComparison.OrdinalIgnoreCase);
         }
 
         private static PickResult GrassResult(Transform item)
