@@ -440,14 +440,14 @@ namespace XRays
 
             // ===== The readout, the setup buttons, the reveal and the help =====
             const int objectsCount = 1;               // the object readout
-            const int objectButtonsCount = 1;         // Save / Restore setup
+            const int setupButtonsCount = 1;          // Save / Restore setup
             const int tooltipCount = 1;               // the tooltip toggle
             const int actionsCount = 1;               // Reveal / Hide all / Show all
             // It matches the layout of rowY: the categories fill indexes 2 to categoryCount + 1,
             // and the readout comes right after.
             int objectsRow = categoryCount + 2;
             int saveRestoreRow = objectsRow + objectsCount;
-            int tooltipRow = saveRestoreRow + objectButtonsCount;
+            int tooltipRow = saveRestoreRow + setupButtonsCount;
             int actionsRow = tooltipRow + tooltipCount;
             int helpRow = actionsRow + actionsCount;
 
